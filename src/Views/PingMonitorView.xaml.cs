@@ -29,6 +29,7 @@ namespace RalleZa.Views
         private readonly DispatcherTimer _alarmTimer = new();
         private readonly AlarmService _alarm = new();
         private bool _alarmMuted;
+        private bool _pingRoundRunning;
 
         public PingMonitorView()
         {
@@ -386,6 +387,10 @@ namespace RalleZa.Views
         #region Ping Main Loop
         private async void PingTimer_Tick(object sender, object e)
         {
+            // A tick that comes while the previous round still waits on its pings is skipped, so
+            // rounds never overlap.
+            if (_pingRoundRunning) return;
+
             // The service decides when the hour has elapsed and only then invokes this callback.
             if (ChkAutoClearLog.IsChecked == true)
                 _svc.AutoClearLogIfDue(() =>
@@ -394,9 +399,19 @@ namespace RalleZa.Views
                     AppendLog("Event log auto-cleared after 1 hour.");
                 });
 
-            // The handler returns to the dispatcher at this await. If a round takes longer than
-            // the 2 s interval, the next tick begins before this one has finished.
-            var results = await _svc.PingAllAsync();
+            // The handler returns to the dispatcher at this await; the flag keeps later ticks out
+            // until the round has finished.
+            _pingRoundRunning = true;
+            List<PingResult> results;
+            try { results = await _svc.PingAllAsync(); }
+            finally { _pingRoundRunning = false; }
+
+            // A round that Stop overtook is dropped, and the alarm it raised is cleared again.
+            if (!_pingTimer.IsEnabled)
+            {
+                _alarm.Deactivate();
+                return;
+            }
 
             bool shouldBeep = false;
             bool anyDown = false;

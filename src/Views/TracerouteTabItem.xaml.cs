@@ -29,12 +29,7 @@ namespace RalleZa.Views
 
         // Expose the history for the List binding
         public ObservableCollection<TracerouteResult> History { get; set; }
-            = new ObservableCollection<TracerouteResult>
-                  {
-                      new TracerouteResult { RawText = "" },
-                      new TracerouteResult { RawText = "" },
-                      new TracerouteResult { RawText = "" }
-                  };
+            = new ObservableCollection<TracerouteResult>();
 
         public string Target
         {
@@ -115,7 +110,8 @@ namespace RalleZa.Views
                 History.Insert(0, item);
                 if (History.Count > 10) History.RemoveAt(History.Count - 1);
 
-                Status = "Scheduled (10m)";
+                // A trace that finishes after Stop keeps its result but not a schedule.
+                if (_timer != null) Status = "Scheduled (10m)";
                 OnPropChanged(nameof(History));
                 // "Item[]" is the property name binding uses for indexer changes.
                 OnPropChanged("Item[]");

@@ -224,7 +224,7 @@ namespace RalleZa.Views
         // ------------------------------------------------------------
         // ROW STATUS COLOURS (display strings come from the model)
         // ------------------------------------------------------------
-        #region ColLoR
+        #region Colours
         private static SolidColorBrush StatusColor(string status) => status switch
         {
             "UP" => new SolidColorBrush(Colors.LightGreen),
@@ -300,7 +300,7 @@ namespace RalleZa.Views
         }
         #endregion
         // Alarm ----------------------------------------------------
-        #region LeTsMuteThisBitch
+        #region Mute
         private void BtnMuteAlarm_Click(object sender, RoutedEventArgs e)
         {
             // Mute only silences the beeps. The alarm stays active, and its state keeps updating
@@ -354,7 +354,7 @@ namespace RalleZa.Views
 
         #endregion
         // Remove ---------------------------------------------------
-        #region Remore target
+        #region Remove target
         private async void BtnRemoveTarget_Click(object sender, RoutedEventArgs e)
         {
             if (TargetsListView.SelectedItem is not PingTargetRow selected)
@@ -457,8 +457,7 @@ namespace RalleZa.Views
                 if (result.PlayBeep) shouldBeep = true;
             }
 
-            bool isMuted = _alarmMuted;
-            if (shouldBeep && !isMuted)
+            if (shouldBeep && !_alarmMuted)
                 _alarm.BeepHighLatency();
 
             // The persistent alarm auto-clears only after a full round with no DOWN result. With

@@ -14,7 +14,7 @@ public class TracerouteStatusToBrushConverter : IValueConverter
     {
         if (value is not string s || string.IsNullOrWhiteSpace(s))
         {
-            return (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"];
+            return Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"];
         }
         // These markers match the timeout and request-error lines written by TracerouteService;
         // changing that text breaks the highlighting.
@@ -22,7 +22,7 @@ public class TracerouteStatusToBrushConverter : IValueConverter
         {
             return new SolidColorBrush(Colors.Red);
         }
-        return (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"];
+        return Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"];
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)

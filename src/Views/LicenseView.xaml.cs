@@ -210,7 +210,7 @@ namespace RalleZa.Views
                     var result = await response.Content.ReadFromJsonAsync<ValidateResponse>();
                     TxtResult.Text = $"Success! Your license is valid until {result.expiry_date}";
 
-                    TxtResult.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 144, 238, 144));
+                    TxtResult.Foreground = new SolidColorBrush(Microsoft.UI.Colors.LightGreen);
                     TxtPaymentStatus.Visibility = Visibility.Collapsed;
                 }
                 else

@@ -6,7 +6,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using RalleZa.Models;
 using RalleZa.Services;
-using RalleZa.Views;
 
 namespace RalleZa.Views
 {
